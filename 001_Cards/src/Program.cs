@@ -23,7 +23,7 @@ namespace Cards
             Thread.CurrentThread.CurrentUICulture.NumberFormat.NumberGroupSeparator = System.Convert.ToString("");
             XmlDocument xDoc = new XmlDocument();
             string MyAsmDir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-            xDoc.Load(MyAsmDir + @"\UserSettings.xml");
+            xDoc.Load(Path.Combine(MyAsmDir, "UserSettings.xml"));
             // Settings are read by child position, not element name, so the order of elements in
             // UserSettings.xml must stay fixed. Index 1 is not read here.
             CommonServices.ComPort = xDoc.DocumentElement.ChildNodes[0].InnerText;
@@ -35,12 +35,12 @@ namespace Cards
 
             // The log is opened in append mode, so each run adds its result with no separator
             // after earlier runs.
-            FileStream fs = System.IO.File.Open(CommonServices.WholeStorePath + @"\VratHod.txt", FileMode.Append, FileAccess.Write);
+            FileStream fs = System.IO.File.Open(Path.Combine(CommonServices.WholeStorePath, "VratHod.txt"), FileMode.Append, FileAccess.Write);
             StreamWriter sw = new StreamWriter(fs);
 
             // args[0] is required. The previous export for this agenda is removed first, so any
             // file there afterwards comes from this call.
-            if (System.IO.File.Exists(CommonServices.WholeStorePath + @"\" + args[0] + ".txt")) { System.IO.File.Delete(CommonServices.WholeStorePath + @"\" + args[0] + ".txt"); }
+            if (System.IO.File.Exists(Path.Combine(CommonServices.WholeStorePath, args[0] + ".txt"))) { System.IO.File.Delete(Path.Combine(CommonServices.WholeStorePath, args[0] + ".txt")); }
             byte rc = System.Convert.ToByte(10);
 
             String agenda;

@@ -37,7 +37,7 @@ namespace Store
 
             #region Odoslanie pohybu
             XmlDocument doc = new XmlDocument();
-            doc.Load(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\UserSettings.xml");
+            doc.Load(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "UserSettings.xml"));
             // Settings are read by child position, not by name, so reordering or inserting
             // elements in UserSettings.xml shifts every value; index 1 is not read.
             CommonServices.ComPort = doc.DocumentElement.ChildNodes[0].InnerText;
@@ -47,10 +47,10 @@ namespace Store
             CommonServices.MrpPath = doc.DocumentElement.ChildNodes[5].InnerText;
             CommonServices.WholeStorePath = doc.DocumentElement.ChildNodes[6].InnerText;
 
-            FileStream polozky = File.Open(CommonServices.WholeStorePath + "\\mrppolozky.txt", FileMode.Open, FileAccess.Read);
+            FileStream polozky = File.Open(Path.Combine(CommonServices.WholeStorePath, "mrppolozky.txt"), FileMode.Open, FileAccess.Read);
             StreamReader sr = new StreamReader(polozky);
 
-            FileStream mrpLog = File.Open(CommonServices.WholeStorePath + "\\log.txt", FileMode.Create, FileAccess.Write);
+            FileStream mrpLog = File.Open(Path.Combine(CommonServices.WholeStorePath, "log.txt"), FileMode.Create, FileAccess.Write);
             BinaryWriter verziaError = new BinaryWriter(mrpLog);
             byte servis = Convert.ToByte(10);
             byte verzia = Convert.ToByte(10);
