@@ -62,38 +62,42 @@ unsigned char OdomkniFirmu(void)
     return 0x00;
 }
 
+/* Goes through the items of polozky, appending each to file when file is given; 0x02 at a bad PLU. */
+static unsigned char each_item(const char *polozky, FILE *file, int prijemka, unsigned char druhPohybu)
+{
+    const char *start = polozky ? polozky : "";
+    while (*start) {
+        size_t length = strcspn(start, "\n");
+        char line[256];
+        snprintf(line, sizeof line, "%.*s", (int)length, start);
+        line[strcspn(line, "\r")] = '\0';
+        start += length + (start[length] == '\n');
+        unsigned long plu;
+        double quantity;
+        if (line[0] == '\0') continue;
+        if (!parse_item(line, &plu, &quantity)) return 0x02;
+        if (file) {
+            fprintf(file, "%u;%u;%lu;", locked_sklad, druhPohybu, plu);
+            write_quantity(file, prijemka ? quantity : -quantity);
+            fputc('\n', file);
+        }
+    }
+    return 0x00;
+}
+
 unsigned char PridajPohybPreCitacku(int prijemka, unsigned char druhPohybu, unsigned int ico,
                                     const char *polozky, const char *cisloPohybu, unsigned int zaokruh)
 {
     (void)ico; (void)cisloPohybu; (void)zaokruh;
     if (!locked) return 0x01;
-    for (int pass = 0; pass < 2; pass++) {
-        /* The first pass checks every item, the second appends them, so a bad PLU writes nothing. */
-        FILE *file = NULL;
-        if (pass == 1) {
-            char name[4200];
-            snprintf(name, sizeof name, "%s/pohyby.txt", locked_path);
-            if (!(file = fopen(name, "a"))) return 0x5A;
-        }
-        const char *start = polozky ? polozky : "";
-        while (*start) {
-            size_t length = strcspn(start, "\n");
-            char line[256];
-            snprintf(line, sizeof line, "%.*s", (int)length, start);
-            line[strcspn(line, "\r")] = '\0';
-            start += length + (start[length] == '\n');
-            unsigned long plu;
-            double quantity;
-            if (line[0] == '\0') continue;
-            if (!parse_item(line, &plu, &quantity)) return 0x02;
-            if (file) {
-                fprintf(file, "%u;%u;%lu;", locked_sklad, druhPohybu, plu);
-                write_quantity(file, prijemka ? quantity : -quantity);
-                fputc('\n', file);
-            }
-        }
-        if (file) fclose(file);
-    }
+    /* Every item is checked before any is appended, so a bad PLU writes nothing. */
+    if (each_item(polozky, NULL, prijemka, druhPohybu) != 0x00) return 0x02;
+    char name[4200];
+    snprintf(name, sizeof name, "%s/pohyby.txt", locked_path);
+    FILE *file = fopen(name, "a");
+    if (!file) return 0x5A;
+    each_item(polozky, file, prijemka, druhPohybu);
+    fclose(file);
     return 0x00;
 }
 
