@@ -1,10 +1,13 @@
 /* Stand-in for OMO.dll, the accounting ledger's native library, which is not rebuilt here.
  * It keeps a firm's stock movements in pohyby.txt in the firm's folder, one line each:
- * sklad;druhPohybu;PLU;quantity. The build compiles it into OMO.dll beside each program on Linux. */
+ * sklad;druhPohybu;PLU;quantity. A lock on the firm is the file zamok in that folder, so it lasts
+ * until unlocked, across runs. The build compiles it into OMO.dll beside each program on Linux. */
+#include <fcntl.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
+#include <unistd.h>
 
 static char locked_path[4096];
 static unsigned int locked_sklad;
@@ -49,6 +52,11 @@ unsigned char ZamkniFirmu(const char *path, unsigned int sklad, unsigned char ve
 {
     (void)verzia;
     if (!is_folder(path)) return 0x32;
+    char name[4200];
+    snprintf(name, sizeof name, "%s/zamok", path);
+    int lock = open(name, O_CREAT | O_EXCL | O_WRONLY, 0644);
+    if (lock < 0) return 0x04;
+    close(lock);
     snprintf(locked_path, sizeof locked_path, "%s", path);
     locked_sklad = sklad;
     locked = 1;
@@ -58,6 +66,9 @@ unsigned char ZamkniFirmu(const char *path, unsigned int sklad, unsigned char ve
 unsigned char OdomkniFirmu(void)
 {
     if (!locked) return 0x01;
+    char name[4200];
+    snprintf(name, sizeof name, "%s/zamok", locked_path);
+    remove(name);
     locked = 0;
     return 0x00;
 }

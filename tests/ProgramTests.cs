@@ -60,6 +60,19 @@ namespace Tests
 
             Assert.Equal("", Read("log.txt"));
             Assert.False(File.Exists(Path.Combine(work, "mrp", "pohyby.txt")));
+            // The firm is not left locked: the next posting goes through.
+            if (ledger) Assert.Equal(3, Store("1001;2\n", "1", "1", "5"));
+        }
+
+        [Fact]
+        public void StorePostsNothingWhenTheFirmIsLockedElsewhere()
+        {
+            Directory.CreateDirectory(Path.Combine(work, "mrp"));
+            File.WriteAllText(Path.Combine(work, "mrp", "zamok"), "");
+
+            Assert.Equal(40, Store("1001;2\n", "1", "1", "x"));
+
+            Assert.True(File.Exists(Path.Combine(work, "mrp", "zamok")));
         }
 
         [Fact]

@@ -57,25 +57,24 @@ namespace Store
             byte odomkni = Convert.ToByte(10);
 
             try { servis = Pinvoke.ZamkniFirmu(CommonServices.MrpPath, Convert.ToUInt32(args[0]), Convert.ToByte(args[1])); }
-            catch { sr.Close(); polozky.Close(); return 0; }
+            catch { sr.Close(); polozky.Close(); verziaError.Close(); return 0; }
+            // A failed lock ends the run before anything is posted.
+            if (servis != 0x00) { sr.Close(); polozky.Close(); verziaError.Close(); return ErrorMessage(servis); }
 
             // The scanned list is passed to the ledger call as one string, read whole from
             // mrppolozky.txt; the movement code comes from args[2], and a non-numeric or
             // out-of-range argument lands in the catch and returns 1.
             try { verzia = Pinvoke.PridajPohybPreCitacku(false, Convert.ToByte(args[2]), 0, sr.ReadToEnd(), "0", 0); }
-            catch { sr.Close(); polozky.Close(); return 1; }
+            catch { Pinvoke.OdomkniFirmu(); sr.Close(); polozky.Close(); verziaError.Close(); return 1; }
 
-            // The lock result is checked only after the movement call has run, so a failed lock
-            // still attempts the posting, but its status code takes precedence over the posting's.
-            if (servis != 0x00) { sr.Close(); polozky.Close(); return ErrorMessage(servis); }
             switch (verzia)
             {
-                // Status 0x00 and 0x07 both count as a successful posting; only these paths unlock
-                // the ledger and write the log.
+                // Status 0x00 and 0x07 both count as a successful posting; only these paths write
+                // the log. Every path after the lock unlocks the ledger.
                 case 0x00:
                 case 0x07:
                     try { odomkni = Pinvoke.OdomkniFirmu(); }
-                    catch { sr.Close(); polozky.Close(); return 2; }
+                    catch { sr.Close(); polozky.Close(); verziaError.Close(); return 2; }
                     // The log holds exactly three raw bytes in this order: lock, posting, unlock
                     // status. Any other exit leaves log.txt empty, because it was already
                     // truncated on open.
@@ -89,7 +88,7 @@ namespace Store
                     // Success returns 3, outside the 10–100 error range and distinct from 0, 1 and
                     // 2, which mark exceptions from locking, posting and unlocking.
                     return 3;
-                default: sr.Close(); polozky.Close(); return ErrorMessage(verzia);
+                default: Pinvoke.OdomkniFirmu(); sr.Close(); polozky.Close(); verziaError.Close(); return ErrorMessage(verzia);
             }
             #endregion
         }
