@@ -17,10 +17,10 @@ namespace Cards
             Thread.CurrentThread.CurrentUICulture = ci;
             // Numbers formatted later in this process use a comma decimal separator and no
             // grouping, so 1234.5 prints as "1234,5" rather than "1 234,5".
-            Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator = System.Convert.ToString(",");
-            Thread.CurrentThread.CurrentUICulture.NumberFormat.NumberDecimalSeparator = System.Convert.ToString(",");
-            Thread.CurrentThread.CurrentCulture.NumberFormat.NumberGroupSeparator = System.Convert.ToString("");
-            Thread.CurrentThread.CurrentUICulture.NumberFormat.NumberGroupSeparator = System.Convert.ToString("");
+            Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator = ",";
+            Thread.CurrentThread.CurrentUICulture.NumberFormat.NumberDecimalSeparator = ",";
+            Thread.CurrentThread.CurrentCulture.NumberFormat.NumberGroupSeparator = "";
+            Thread.CurrentThread.CurrentUICulture.NumberFormat.NumberGroupSeparator = "";
             XmlDocument xDoc = new XmlDocument();
             string MyAsmDir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             xDoc.Load(Path.Combine(MyAsmDir, "UserSettings.xml"));
