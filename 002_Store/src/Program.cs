@@ -51,44 +51,44 @@ namespace Store
             StreamReader sr = new StreamReader(polozky);
 
             FileStream mrpLog = File.Open(Path.Combine(CommonServices.WholeStorePath, "log.txt"), FileMode.Create, FileAccess.Write);
-            BinaryWriter verziaError = new BinaryWriter(mrpLog);
-            byte servis = Convert.ToByte(10);
-            byte verzia = Convert.ToByte(10);
+            BinaryWriter logWriter = new BinaryWriter(mrpLog);
+            byte zamkni = Convert.ToByte(10);
+            byte pridaj = Convert.ToByte(10);
             byte odomkni = Convert.ToByte(10);
 
-            try { servis = Pinvoke.ZamkniFirmu(CommonServices.MrpPath, Convert.ToUInt32(args[0]), Convert.ToByte(args[1])); }
-            catch { sr.Close(); polozky.Close(); verziaError.Close(); return 0; }
+            try { zamkni = Pinvoke.ZamkniFirmu(CommonServices.MrpPath, Convert.ToUInt32(args[0]), Convert.ToByte(args[1])); }
+            catch { sr.Close(); polozky.Close(); logWriter.Close(); return 0; }
             // A failed lock ends the run before anything is posted.
-            if (servis != 0x00) { sr.Close(); polozky.Close(); verziaError.Close(); return ErrorMessage(servis); }
+            if (zamkni != 0x00) { sr.Close(); polozky.Close(); logWriter.Close(); return ErrorCode(zamkni); }
 
             // The scanned list is passed to the ledger call as one string, read whole from
             // mrppolozky.txt; the movement code comes from args[2], and a non-numeric or
             // out-of-range argument lands in the catch and returns 1.
-            try { verzia = Pinvoke.PridajPohybPreCitacku(false, Convert.ToByte(args[2]), 0, sr.ReadToEnd(), "0", 0); }
-            catch { Pinvoke.OdomkniFirmu(); sr.Close(); polozky.Close(); verziaError.Close(); return 1; }
+            try { pridaj = Pinvoke.PridajPohybPreCitacku(false, Convert.ToByte(args[2]), 0, sr.ReadToEnd(), "0", 0); }
+            catch { Pinvoke.OdomkniFirmu(); sr.Close(); polozky.Close(); logWriter.Close(); return 1; }
 
-            switch (verzia)
+            switch (pridaj)
             {
                 // Status 0x00 and 0x07 both count as a successful posting; only these paths write
                 // the log. Every path after the lock unlocks the ledger.
                 case 0x00:
                 case 0x07:
                     try { odomkni = Pinvoke.OdomkniFirmu(); }
-                    catch { sr.Close(); polozky.Close(); verziaError.Close(); return 2; }
+                    catch { sr.Close(); polozky.Close(); logWriter.Close(); return 2; }
                     // The log holds exactly three raw bytes in this order: lock, posting, unlock
                     // status. Any other exit leaves log.txt empty, because it was already
                     // truncated on open.
-                    verziaError.Write(servis);
-                    verziaError.Write(verzia);
-                    verziaError.Write(odomkni);
-                    verziaError.Close();
+                    logWriter.Write(zamkni);
+                    logWriter.Write(pridaj);
+                    logWriter.Write(odomkni);
+                    logWriter.Close();
                     mrpLog.Close();
                     sr.Close();
                     polozky.Close(); 
                     // Success returns 3, outside the 10–100 error range and distinct from 0, 1 and
                     // 2, which mark exceptions from locking, posting and unlocking.
                     return 3;
-                default: Pinvoke.OdomkniFirmu(); sr.Close(); polozky.Close(); verziaError.Close(); return ErrorMessage(verzia);
+                default: Pinvoke.OdomkniFirmu(); sr.Close(); polozky.Close(); logWriter.Close(); return ErrorCode(pridaj);
             }
             #endregion
         }
@@ -97,9 +97,9 @@ namespace Store
         /// Maps native status bytes to the documented exit codes, e.g. 0x32 (50) gives 50; an
         /// unlisted byte gives 1, the same value as a failed posting call.
         /// </summary>
-        private static int ErrorMessage(byte variable)
+        private static int ErrorCode(byte status)
         {
-            switch (variable)
+            switch (status)
             { 
                 case 0x01: return 10;
                 case 0x02: return 20;
