@@ -15,9 +15,9 @@ namespace Tests
 
         public void Dispose() => Directory.Delete(work, true);
 
-        private int Run(string folder, string program, params string[] args)
+        private int Run(string program, params string[] args)
         {
-            string output = AppContext.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine(folder, "src", "bin"));
+            string output = AppContext.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine(program, "bin"));
             var start = new ProcessStartInfo("dotnet") { WorkingDirectory = work };
             start.ArgumentList.Add(Path.Combine(output, program + ".dll"));
             foreach (string arg in args) start.ArgumentList.Add(arg);
@@ -29,10 +29,10 @@ namespace Tests
         private int Store(string items, params string[] args)
         {
             File.WriteAllText(Path.Combine(work, "mrppolozky.txt"), items);
-            return Run("002_Store", "Store", args);
+            return Run("Store", args);
         }
 
-        private int Cards(string agenda) => Run("001_Cards", "Cards", agenda);
+        private int Cards(string agenda) => Run("Cards", agenda);
 
         private string Read(string name) => File.ReadAllText(Path.Combine(work, name));
 
